@@ -1,6 +1,8 @@
 using System.IO;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(SLTCore.SLTMod), "SLTCore", SLTCore.SLTAPI.Version, "SLTCore")]
+
 namespace SLTCore;
 
 public sealed class SLTMod : MelonMod

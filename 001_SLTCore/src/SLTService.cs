@@ -312,7 +312,7 @@ public sealed class SLTService
         CheckThread();
         if (!from.IsFinite || !to.IsFinite || V3.Distance(from, to) > 100) return false;
         // Returns null when the query budget is used up, meaning "unknown" rather than "blocked".
-        if (!_budget.Take()) return null;
+        if (!_budget.Take(1)) return null;
         var delta = to - from;
         return delta.Length < 0.001f || !_world.Ray(UnityConvert.Unity(from), UnityConvert.Unity(delta) / delta.Length,
             delta.Length, out _);

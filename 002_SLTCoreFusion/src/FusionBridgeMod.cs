@@ -9,6 +9,8 @@ using LabFusion.SDK.Modules;
 using MelonLoader;
 using SLTCore.Core;
 
+[assembly: MelonInfo(typeof(SLTCore.Fusion.FusionBridgeMod), "SLTCore Fusion", SLTCore.SLTAPI.Version, "SLTCore")]
+
 namespace SLTCore.Fusion;
 
 /// <summary>

@@ -27,7 +27,7 @@ public sealed class SLTFusionMessage : ModuleMessageHandler
         // is stopped before it reaches other clients.
         if (received.Route.Type != RelayType.ToServer || !Unwrap(received.Bytes, out var raw)) return false;
         SLTPacket p = default;
-        return WireCodec.TryDecode(raw, ref p) && p.Kind == PacketKind.Request;
+        return WireCodec.TryDecode(raw, out p) && p.Kind == PacketKind.Request;
     }
 
     protected override void OnHandleMessage(ReceivedMessage received)

@@ -110,11 +110,11 @@ public sealed class WorldMap
     public void Clear(){_columns.Clear();_nodes.Clear();_horizontal.Clear();Links.Clear();Revision++;}
     sealed class Column{public List<Surface> Nodes=new();public double ObservedAt;}
 }
-public enum AuthorityMode:byte{SinglePlayer,Host,Client,Unknown}
-public enum MoveKind:byte{Walk,Crouch,Step,Drop,Jump,Climb,Break,Custom}
-public enum ObstacleKind:byte{Solid,Movable,BreakableCandidate,ConfirmedBreakable,Door,Glass}
-public enum OpeningKind:byte{Wall,Floor,Ceiling}
-public enum LinkState:byte{Blocked,Clear,Deferred}
-public enum PathStatus:byte{Complete,Partial,NoPath,AwaitingMap,InvalidRequest,Cancelled,TimedOut,MapChanged,TooComplex,AuthorityUnavailable,Busy,TooLong,TargetUnavailable}
-public enum PacketKind:byte{SessionRequest=1,Session,Route,Invalidate}
+public enum AuthorityMode:byte{SinglePlayer,Host,Client,Unknown,Local=SinglePlayer,Unavailable=SinglePlayer,Authority=Host,NetworkClient=Client,DegradedLocal=Unknown,MalformedState=Unknown}
+public enum MoveKind:byte{Walk,Crouch,Step,Drop,Jump,Climb,Break,Custom,Vault,Traverse}
+public enum ObstacleKind:byte{Solid,Movable,BreakableCandidate,ConfirmedBreakable,Door,Glass,Dynamic=Movable,Destructible=ConfirmedBreakable}
+public enum OpeningKind:byte{Wall,Floor,Ceiling,Seal=Wall}
+public enum LinkState:byte{Blocked,Clear,Deferred,Connected=Clear,Unknown=Deferred}
+public enum PathStatus:byte{Complete,Partial,NoPath,AwaitingMap,InvalidRequest,Cancelled,TimedOut,MapChanged,TooComplex,AuthorityUnavailable,Busy,TooLong,TargetUnavailable,Success=Complete,InvalidInput=InvalidRequest,NotAuthoritative=AuthorityUnavailable,AgentLimit=Busy}
+public enum PacketKind:byte{SessionRequest=1,Session,Route,Invalidate,ClientHello=SessionRequest,Request=SessionRequest,AuthorityHello=Session,PathResult=Route,MapInvalidate=Invalidate}
 public interface IWorldQuery{LinkCheck CheckTraversal(V3 from,V3 to,AgentProfile profile);}

@@ -95,8 +95,6 @@ public static class Program
         catch (ArgumentException e) { Console.WriteLine("Goal refused: " + e.Message); return null; }
         if (!host.RunUntil(() => result != null, MaxFrames)) { Console.WriteLine("No result within " + MaxFrames + " frames."); return null; }
         Print($"Route from {npc.Feet} to {goal}", result!);
-        // The host goes on a little, so that what it sends leaves within the byte budget.
-        host.RunUntil(() => false, 60);
         var dir = Path.Combine(MelonUtils.UserDataDirectory, "SLTCore");
         Console.WriteLine("Settings: " + Path.Combine(dir, "config.json"));
         Console.WriteLine("Diagnostics: " + Path.Combine(dir, "diagnostics.json"));

@@ -1,7 +1,7 @@
 // Stand-in for LabFusion, not the multiplayer mod itself: the session state a mod reads, and module
 // messages carried in process. What a player relays is kept, serialized, with its route and sender;
-// the host's part hands it to another player with Deliver, which runs that player's registered
-// handler as the network would.
+// the host's part hands it to the player it was meant for with Deliver, which runs that player's
+// registered handler as the network would.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -57,20 +57,14 @@ namespace LabFusion.Network
         }
 
         /// <summary>
-        /// Receives a message on this player. The server is asked whether to let a client's message
-        /// through and handles those sent to it; a client handles what the server sent to all
-        /// clients or to it.
+        /// Receives a message on this player: the server first decides whether to let it through,
+        /// then the handler takes it, told whether the server handles it and who sent it.
         /// </summary>
         public static void Deliver(RelayedMessage message)
         {
             if (ModuleMessageManager.Handler(message.Handler) is not { } handler) return;
-            var route = message.Route;
-            var received = new ReceivedMessage(route, message.Bytes, message.Sender, NetworkInfo.IsHost);
-            if (NetworkInfo.IsHost)
-            {
-                if (message.Sender == 0 || !handler.PreRelay(received) || route.Type != RelayType.ToServer) return;
-            }
-            else if (message.Sender != 0 || route.Type == RelayType.ToServer || route.Type == RelayType.ToTarget && route.Target != NetworkInfo.LocalSmallId) return;
+            var received = new ReceivedMessage(message.Route, message.Bytes, message.Sender, NetworkInfo.IsHost);
+            if (NetworkInfo.IsHost && !handler.PreRelay(received)) return;
             handler.Handle(received);
         }
     }

@@ -30,11 +30,10 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>A box collider of the given world center and size.</summary>
-    public GameObject Box(string name, Vector3 center, Vector3 size, Transform? parent = null)
+    public GameObject Box(string name, Vector3 center, Vector3 size)
     {
         var box = new GameObject(name);
         box.transform.position = center;
-        box.transform.SetParent(parent);
         box.AddComponent<Collider>().size = size;
         _objects.Add(box);
         return box;

@@ -45,7 +45,7 @@ public static class Program
         using var host = StartHost(userData);
         var npc = new Npc(host, "npc-1", Start, movementAuthority: false);
         using var registration = SLTAPI.Service!.RegisterAgent(npc);
-        // The host's messages arrive one a frame, after the client's first frame.
+        // The host's messages arrive one a frame.
         var next = 0;
         host.RunUntil(() =>
         {

@@ -91,7 +91,7 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         public Bounds bounds => new(transform.position + center, size);
         public Rigidbody? attachedRigidbody => GetComponentInParent<Rigidbody>();
-        internal override void Attach(GameObject owner) { base.Attach(owner); All.RemoveAll(c => !c); All.Add(this); }
+        internal override void Attach(GameObject owner) { base.Attach(owner); All.Add(this); }
     }
 
     public sealed class Rigidbody : Component

@@ -41,7 +41,7 @@ namespace UnityEngine
         {
             Collider.All.RemoveAll(c => !c);
             return Collider.All.Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & 1 << c.gameObject.layer) != 0 &&
-                !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore)).ToArray();
+                !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
         }
 
         static int Overlap(Vector3 a, Vector3 b, float radius, Il2CppReferenceArray<Collider> results, int mask, QueryTriggerInteraction triggers)

@@ -24,8 +24,9 @@ public class ModTests
             Assert.Same(SLTAPI.Service, announced);
             Assert.True(File.Exists(world.ConfigPath));
             var npc = world.Agent("npc", 0, 0);
-            world.Host.RunUntil(() => world.Service.MappedSurfaces > 0, 60);
+            world.Host.RunUntil(() => world.Service.MappedSurfaces > 0 && npc.MapRevisions.Count > 0, 60);
             Assert.True(world.Service.MappedSurfaces > 0);
+            Assert.InRange(npc.MapRevisions[^1], 1, world.Service.Revision);
 
             PathResult? dropped = null;
             world.Service.RequestPath(npc.Id, npc.Feet, new V3(3, 0, 3), npc.Profile, r => dropped = r);

@@ -14,6 +14,8 @@ public class ReplicationTests
     static readonly Guid HostSession = Guid.NewGuid();
     static readonly PathResult Planned = new(7, "npc", PathStatus.Complete, 3, new[] { new Waypoint(new V3(1, 0, 1)), new Waypoint(new V3(2, .2f, 1), MoveKind.Step) });
 
+    static readonly SLTPacket Hello = new() { Kind = PacketKind.SessionRequest, Scene = World.Scene };
+
     static SLTPacket Packet(PacketKind kind, uint sequence, PathResult? route = null, Guid? session = null) =>
         new() { Kind = kind, Session = session ?? HostSession, Sequence = sequence, Scene = World.Scene, Route = route, Revision = 42 };
 
@@ -38,8 +40,8 @@ public class ReplicationTests
         Assert.Equal(Enumerable.Range(1, sent.Count).Select(i => (uint)i), sent.Select(s => s.Packet.Sequence));
 
         MessageRelay.Sent.Clear();
-        FromClient(new SLTPacket { Kind = PacketKind.SessionRequest, Scene = World.Scene });
-        FromClient(new SLTPacket { Kind = PacketKind.SessionRequest, Scene = World.Scene });
+        FromClient(Hello);
+        FromClient(Hello);
         world.Host.RunUntil(() => false, 2);
         var answer = World.Sent();
         Assert.Equal(new[] { PacketKind.Session, PacketKind.Route }, answer.Select(a => a.Packet.Kind));
@@ -53,11 +55,10 @@ public class ReplicationTests
         using var world = new World(fusion: true);
         var taken = new List<(bool FromHost, byte? Sender)>();
         SLTFusionMessage.Transport!.Received += (_, fromHost, sender) => taken.Add((fromHost, sender));
-        var hello = new SLTPacket { Kind = PacketKind.SessionRequest, Scene = World.Scene };
-        FromClient(hello);
+        FromClient(Hello);
         FromClient(Packet(PacketKind.Route, 1, Planned));
-        FromClient(hello, sender: 0);
-        MessageRelay.Deliver(World.Relay(hello, CommonMessageRoutes.ReliableToClients, 3));
+        FromClient(Hello, sender: 0);
+        MessageRelay.Deliver(World.Relay(Hello, CommonMessageRoutes.ReliableToClients, 3));
         world.Host.Frame();
         Assert.Equal(new (bool, byte?)[] { (false, 3) }, taken);
 

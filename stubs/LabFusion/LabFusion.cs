@@ -20,7 +20,7 @@ namespace LabFusion.Network
         public static byte LocalSmallId { get; set; }
     }
 
-    public enum NetworkChannel { Reliable, Unreliable }
+    public enum NetworkChannel { Reliable }
     public enum RelayType { ToServer, ToClients, ToTarget }
 
     public readonly struct MessageRoute

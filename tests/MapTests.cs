@@ -28,6 +28,12 @@ public class MapTests
         Assert.True(world.Service.PendingColumns > 0);
         world.Host.RunUntil(() => world.Service.PendingColumns == 0, 600);
         Assert.True(world.Service.MappedSurfaces < mapped);
+        // A stack that fills a column ray's hit buffer leaves that column as it was mapped.
+        mapped = world.Service.MappedSurfaces;
+        for (var i = 0; i < 48; i++) world.Host.Box("Plank", new(1.75f, .1f + i * .1f, 1.75f), new(.05f, .05f, .05f));
+        world.Service.NotifyWorldChanged(new Bounds(new Vector3(1.75f, 2.5f, 1.75f), new Vector3(.05f, 5, .05f)));
+        world.Host.RunUntil(() => world.Service.PendingColumns == 0, 600);
+        Assert.Equal(mapped, world.Service.MappedSurfaces);
 
         world.Service.RemoveInterestPoint("spot");
         world.Host.RunUntil(() => world.Service.MappedSurfaces == 0, 40 * 60);

@@ -48,14 +48,24 @@ public class PathTests
     [Fact]
     public void An_unreachable_island_gives_a_partial_route_and_an_unmapped_goal_times_out()
     {
-        using var world = new World(config: """{ "ScanRadius": 3 }""");
+        using var world = new World(config: """{ "ScanRadius": 3, "MaxConcurrentPaths": 1, "FrameBudgetMilliseconds": 3 }""");
         world.Host.Box("Island", new(0, -.1f, 9), new(2, .2f, 2));
         var npc = world.Agent("npc", 0, 3);
         var partial = world.Route(npc, new V3(0, 0, 9), allowPartial: true);
         Assert.Equal(PathStatus.Partial, partial.Status);
         Assert.InRange(partial.Points[^1].Feet.Z, 5, 6);
-        var lost = world.Route(npc, new V3(0, 0, 20), maxFrames: 60 * 13);
-        Assert.Equal(PathStatus.TimedOut, lost.Status);
+        // The search that can't finish takes turns with the one queued after it, whose agent let go.
+        var other = world.Agent("other", 2, 3);
+        PathResult? lost = null, dropped = null;
+        world.Service.RequestPath(npc.Id, npc.Feet, new V3(0, 0, 20), npc.Profile, r => lost = r);
+        world.Service.RequestPath(other.Id, other.Feet, new V3(2, 0, 5), other.Profile, r => dropped = r);
+        other.HasMovementAuthority = false;
+        // A collection now keeps one from stretching the next frames past the frame budget.
+        System.GC.Collect();
+        Assert.True(world.Host.RunUntil(() => dropped != null, 4));
+        Assert.Equal(PathStatus.AuthorityUnavailable, dropped!.Status);
+        Assert.True(world.Host.RunUntil(() => lost != null, 60 * 13));
+        Assert.Equal(PathStatus.TimedOut, lost!.Status);
     }
 
     [Fact]

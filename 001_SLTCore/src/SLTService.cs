@@ -157,9 +157,10 @@ public sealed class SLTService
             return id;
         }
         // An agent has at most one queued search. A new request cancels the older one and fires
-        // its callback before the queue limit is checked.
+        // its callback before the queue limit is checked; a search that callback queued for the
+        // same agent keeps the agent's place.
         CancelAgent(agentId);
-        if (_requests.Count >= _config.MaxQueuedPaths)
+        if (_requests.Count >= _config.MaxQueuedPaths || _requests.Any(r => r.Request.AgentId == agentId))
         {
             Safely(() => callback(new PathResult(id, agentId, PathStatus.AgentLimit, Revision, null, "")));
             return id;
@@ -533,9 +534,9 @@ public sealed class SLTService
             if (_mode == AuthorityMode.Authority)
                 EnqueuePacket(new SLTPacket { Kind = PacketKind.PathResult, Route = result, Revision = Revision });
         }
-        // The starting point rotates between frames, so the first request doesn't always get
-        // stepped first.
-        if (_requests.Count > 0) _jobCursor = (_jobCursor + 1) % _requests.Count;
+        // The next frame starts where this one stopped, so the starting point rotates between
+        // frames and the first request doesn't always get stepped first.
+        if (_requests.Count > 0) _jobCursor %= _requests.Count;
     }
 
     private void RefreshLocalRigIgnore()

@@ -145,7 +145,7 @@ internal sealed class UnityWorld : IWorldQuery
             previousY = a.point.y;
         }
         // The returned cost adds 0.18 for a crouch and 0.35 for a drop.
-        return new(LinkState.Connected, kind, (vaultRequested ? .18f : 0) + (kind == MoveKind.Drop ? .35f : 0));
+        return new(LinkState.Connected, kind, (vaultRequested ? .18f : 0) + (drop ? .35f : 0));
     }
     // Column helpers used by ColumnScan.
     internal RaycastHit[] ColumnHits(ColumnKey key, WorldMap map, out bool overflow)
@@ -206,7 +206,8 @@ internal sealed class ColumnScan
         // One unit pays for the column ray. If it cannot be taken, the scan suspends with no side
         // effects.
         if (_hits == null && !world.Budget.Take(1)) return false;
-        if (_hits == null) _hits = world.ColumnHits(_key, map, out _);
+        // A truncated column keeps what the map already holds for it.
+        if (_hits == null) { _hits = world.ColumnHits(_key, map, out var overflow); if (overflow) return true; }
         // At most 24 surfaces are kept per column. Extra hits are left unprocessed.
         while (_index < _hits!.Length && _surfaces.Count < 24)
         {
@@ -216,7 +217,7 @@ internal sealed class ColumnScan
             if (world.SurfaceAt(_hits[_index++], map) is { } s) _surfaces.Add(s);
         }
         // The map is replaced only once the column is fully processed or capped, never with
-        // partial results.
+        // partial or truncated results.
         map.Replace(_key, _surfaces, now); return true;
     }
 }

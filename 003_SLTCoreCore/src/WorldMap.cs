@@ -37,9 +37,10 @@ public sealed class WorldMap
         // Every surface must round-trip to its own key and to this column, otherwise removal by
         // key would leave stale entries in the shared lookups.
         if(nodes.Count>24||nodes.Any(n=>!n.Feet.IsFinite||n.Headroom<0||!float.IsFinite(n.Headroom)||n.Key!=KeyAt(n.Feet)||ColumnAt(n.Feet)!=key))throw new ArgumentException("Invalid column surfaces");
-        // Duplicate keys keep the first surface; sorting by feet height makes the pairwise
-        // comparison with the stored column order-independent.
-        nodes=nodes.GroupBy(n=>n.Key).Select(g=>g.First()).OrderBy(n=>n.Feet.Y).ToList();
+        // Duplicate keys keep the first surface, and a key that another band's column already
+        // holds stays with that column; sorting by feet height makes the pairwise comparison with
+        // the stored column order-independent.
+        nodes=nodes.GroupBy(n=>n.Key).Select(g=>g.First()).Where(n=>!_nodes.TryGetValue(n.Key,out var held)||ColumnAt(held.Feet)==key).OrderBy(n=>n.Feet.Y).ToList();
         // An unchanged column (same count and pairwise Equivalent surfaces after sorting) only
         // refreshes its timestamp and leaves Revision alone, so repeated identical scans do not
         // invalidate dependent data.

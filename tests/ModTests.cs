@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text.Json;
 using LabFusion.Network;
-using MelonLoader;
 using SLTCore.Core;
 using UnityEngine;
 using Xunit;

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Net.Sockets;
-using System.Numerics;
-using System.Reflection;
 using System.Text;
-using System.Text.Json;
-using static System.Runtime.CompilerServices.MethodImplOptions;
 
 namespace SLTCore.Core;
 

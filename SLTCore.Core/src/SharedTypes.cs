@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Net.Sockets;
-using System.Numerics;
-using System.Text.Json;
-using static System.Runtime.CompilerServices.MethodImplOptions;
 
 namespace SLTCore.Core;
 

@@ -1,7 +1,6 @@
 using System;
 using LabFusion.Entities;
 using LabFusion.Network;
-using SLTCore.Core;
 
 namespace SLTCore.Fusion;
 

@@ -1,10 +1,7 @@
 using System;
-using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Threading;
-using LabFusion.Entities;
 using LabFusion.Network;
-using LabFusion.Network.Serialization;
 using LabFusion.SDK.Modules;
 using MelonLoader;
 using SLTCore.Core;

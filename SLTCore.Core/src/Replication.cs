@@ -84,7 +84,7 @@ public static class WireCodec
                 // can be refused without reading it.
                 if (!Enum.IsDefined(typeof(PathStatus), status) || id < 1 || string.IsNullOrWhiteSpace(agent) || n > MaxWaypoints || n * 15 > ms.Length - ms.Position) return false;
                 var points = new List<Waypoint>(n);
-                for (int i = 0; i < n; i++) { var v = new V3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); var kind2 = (MoveKind)r.ReadByte(); var action = Text(r, 96); if (!v.IsFinite || v.Length > 50000f || !Enum.IsDefined(typeof(MoveKind), kind2)) return false; points.Add(new(v, kind2, action)); }
+                for (int i = 0; i < n; i++) { var v = new V3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); var moveKind = (MoveKind)r.ReadByte(); var action = Text(r, 96); if (!v.IsFinite || v.Length > 50000f || !Enum.IsDefined(typeof(MoveKind), moveKind)) return false; points.Add(new(v, moveKind, action)); }
                 // An executable status with no points is refused, matching the rule that Success
                 // and Partial routes carry waypoints.
                 if ((status is PathStatus.Success or PathStatus.Partial) && n == 0) return false;

@@ -71,7 +71,7 @@ public sealed class SLTService
         _world = new UnityWorld(config, _budget, _obstacles);
         _mapping = new MapScheduler(_map, config);
         _obstacles.Dirty += InvalidateRegion;
-        _obstacles.Changed += _ => Safely(() => ObstacleChanged?.Invoke(_));
+        _obstacles.Changed += info => Safely(() => ObstacleChanged?.Invoke(info));
         _budget.Reset(config.PhysicsQueriesPerFrame);
     }
 

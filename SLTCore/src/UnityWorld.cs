@@ -85,13 +85,13 @@ internal sealed class UnityWorld : IWorldQuery
             BodyClear(end, p.Radius, p.Height, lift);
         // A failed standing check at either end forces the crouch path, and then every later body
         // test uses CrouchHeight.
-        var vaultRequested = !standingClear;
+        var crouched = !standingClear;
         var height = standingClear ? p.Height : p.CrouchHeight;
-        if (vaultRequested &&
+        if (crouched &&
             (!p.CanCrouch || !BodyClear(start, p.Radius, height, lift) ||
              !BodyClear(end, p.Radius, height, lift)))
             return new(LinkState.Blocked, MoveKind.Walk, 0);
-        var rise = d.Y; var kind = vaultRequested ? MoveKind.Crouch : MoveKind.Walk;
+        var rise = d.Y; var kind = crouched ? MoveKind.Crouch : MoveKind.Walk;
         // Rises of 0.06 or less count as flat. The 0.01 tolerance accepts rises that sit just
         // above StepHeight.
         var step = rise > .06f && rise <= p.StepHeight + .01f;
@@ -105,7 +105,7 @@ internal sealed class UnityWorld : IWorldQuery
             sweepStart += Vector3.up * rise;
             if (!Sweep(start, sweepStart, p.Radius, height, lift) ||
                 !BodyClear(sweepStart, p.Radius, height, lift)) return new(LinkState.Blocked, MoveKind.Walk, 0);
-            if (!vaultRequested) kind = MoveKind.Step;
+            if (!crouched) kind = MoveKind.Step;
         }
         else if (drop)
         {
@@ -114,7 +114,7 @@ internal sealed class UnityWorld : IWorldQuery
             sweepEnd += Vector3.up * -rise;
             if (!Sweep(sweepEnd, end, p.Radius, height, lift) ||
                 !BodyClear(sweepEnd, p.Radius, height, lift)) return new(LinkState.Blocked, MoveKind.Walk, 0);
-            if (!vaultRequested) kind = MoveKind.Drop;
+            if (!crouched) kind = MoveKind.Drop;
         }
         if (!Sweep(sweepStart, sweepEnd, p.Radius, height, lift))
             return new(LinkState.Blocked, MoveKind.Walk, 0);
@@ -145,7 +145,7 @@ internal sealed class UnityWorld : IWorldQuery
             previousY = a.point.y;
         }
         // The returned cost adds 0.18 for a crouch and 0.35 for a drop.
-        return new(LinkState.Connected, kind, (vaultRequested ? .18f : 0) + (drop ? .35f : 0));
+        return new(LinkState.Connected, kind, (crouched ? .18f : 0) + (drop ? .35f : 0));
     }
     // Column helpers used by ColumnScan.
     internal RaycastHit[] ColumnHits(ColumnKey key, WorldMap map, out bool overflow)

@@ -198,7 +198,7 @@ public sealed class SearchJob
         var guard = 0;
         while (_parents.TryGetValue(key, out var parent))
         {
-            if (++guard > 512) { Finish(PathStatus.TooLong, "Route exceeds 512 waypoints; request a nearer goal"); return; }
+            if (++guard > WireCodec.MaxWaypoints) { Finish(PathStatus.TooLong, "Route exceeds 512 waypoints; request a nearer goal"); return; }
             // Every waypoint surface and link is revalidated against the current map while the
             // route is rebuilt. Any change restarts the search, up to the shared limit of 128
             // restarts.
@@ -218,7 +218,7 @@ public sealed class SearchJob
         // routes.
         if (V3.Distance(_request.Start, reversed[0].Feet) > 0.03f) reversed.Insert(0, new Waypoint(_request.Start, MoveKind.Walk, ""));
         if (status == PathStatus.Complete && V3.Distance(reversed[^1].Feet, _request.Goal) > 0.03f) reversed.Add(new Waypoint(_request.Goal, MoveKind.Walk, ""));
-        if (reversed.Count > 512) { Finish(PathStatus.TooLong, "Route exceeds wire waypoint limit"); return; }
+        if (reversed.Count > WireCodec.MaxWaypoints) { Finish(PathStatus.TooLong, "Route exceeds wire waypoint limit"); return; }
         Result = new PathResult(_request.RequestId, _request.AgentId, status, _map.Revision, reversed, "");
     }
 

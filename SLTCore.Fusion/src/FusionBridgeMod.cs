@@ -99,14 +99,14 @@ internal sealed class SLTFusionTransport : ISLTTransport
     /// Only the host broadcasts and only clients send to the host; payloads over 16384 bytes are
     /// dropped silently on both paths.
     /// </summary>
-    public void Broadcast(byte[] bytes) { if (NetworkInfo.IsHost && bytes.Length <= 16384) MessageRelay.RelayModule<SLTFusionMessage, SLTBlob>(new SLTBlob { Bytes = bytes }, CommonMessageRoutes.ReliableToClients); }
-    public void SendToHost(byte[] bytes) { if (NetworkInfo.IsClient && bytes.Length <= 16384) MessageRelay.RelayModule<SLTFusionMessage, SLTBlob>(new SLTBlob { Bytes = bytes }, CommonMessageRoutes.ReliableToServer); }
+    public void Broadcast(byte[] bytes) { if (NetworkInfo.IsHost && bytes.Length <= WireCodec.MaxPacketBytes) MessageRelay.RelayModule<SLTFusionMessage, SLTBlob>(new SLTBlob { Bytes = bytes }, CommonMessageRoutes.ReliableToClients); }
+    public void SendToHost(byte[] bytes) { if (NetworkInfo.IsClient && bytes.Length <= WireCodec.MaxPacketBytes) MessageRelay.RelayModule<SLTFusionMessage, SLTBlob>(new SLTBlob { Bytes = bytes }, CommonMessageRoutes.ReliableToServer); }
 
     // Sender 0 is Fusion's server player ID; peer 1+ is a Fusion smallID.
     public void SendToPeer(byte peer, byte[] bytes)
     {
         // Peer 0 is refused because it is the host itself.
-        if (NetworkInfo.IsHost && peer != 0 && bytes.Length <= 16384)
+        if (NetworkInfo.IsHost && peer != 0 && bytes.Length <= WireCodec.MaxPacketBytes)
             MessageRelay.RelayModule<SLTFusionMessage, SLTBlob>(new SLTBlob { Bytes = bytes }, new MessageRoute(peer, NetworkChannel.Reliable));
     }
 }

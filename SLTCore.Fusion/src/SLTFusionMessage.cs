@@ -47,10 +47,10 @@ public sealed class SLTFusionMessage : ModuleMessageHandler
     internal static bool Unwrap(byte[] source, out byte[] bytes)
     {
         bytes = [];
-        if (source is null || source.Length < 4 || source.Length > 16388) return false;
+        if (source is null || source.Length < 4 || source.Length > WireCodec.MaxPacketBytes + 4) return false;
         // The prefix must exactly equal the remaining length, e.g. 20 bytes total means n = 16.
         int n = BinaryPrimitives.ReadInt32BigEndian(source.AsSpan(0, 4));
-        if (n < 0 || n != source.Length - 4 || n > 16384) return false;
+        if (n < 0 || n != source.Length - 4 || n > WireCodec.MaxPacketBytes) return false;
         bytes = source.AsSpan(4, n).ToArray();
         return true;
     }

@@ -17,7 +17,7 @@ public sealed class SLTMod : MelonMod
         var cfg = SLTConfig.Load(Path.Combine(dataDir, "config.json"), LoggerInstance);
         var service = new SLTService(cfg, LoggerInstance, dataDir);
         SLTAPI.Announce(service);
-        LoggerInstance.Msg("SLTCore 0.2.0 preview loaded. Navigation framework; NPC integration is required. BoneLib is optional.");
+        LoggerInstance.Msg($"SLTCore {SLTAPI.Version} preview loaded. Navigation framework; NPC integration is required. BoneLib is optional.");
     }
     public override void OnSceneWasLoaded(int buildIndex, string sceneName)
         => SLTAPI.Service?.SceneChanged(sceneName);

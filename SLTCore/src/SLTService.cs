@@ -682,7 +682,7 @@ public sealed class SLTService
         {
             var snapshot = new
             {
-                Version = "0.2.0",
+                Version = SLTAPI.Version,
                 Status = "Compiled preview; headset verification required",
                 GameVersion = UnityEngine.Application.version,
                 UnityVersion = UnityEngine.Application.unityVersion,

@@ -26,8 +26,7 @@ public sealed class SLTFusionMessage : ModuleMessageHandler
         // The server only relays client-to-server packets that decode as requests; anything else
         // is stopped before it reaches other clients.
         if (received.Route.Type != RelayType.ToServer || !Unwrap(received.Bytes, out var raw)) return false;
-        SLTPacket p = default;
-        return WireCodec.TryDecode(raw, out p) && p.Kind == PacketKind.Request;
+        return WireCodec.TryDecode(raw, out var p) && p.Kind == PacketKind.Request;
     }
 
     protected override void OnHandleMessage(ReceivedMessage received)

@@ -582,7 +582,7 @@ public sealed class SLTService
             var ahead = origin + direction * 1.1f;
             // If no floor is found 1.1 m ahead, that suggests a drop or hole, so an upward-facing
             // probe checks it.
-            if (!_world.Support(ahead, 0.3f, 2, 65, out var floor))
+            if (!_world.Support(ahead, 0.3f, 2, 65, out _))
             {
                 ProbeOpening(UnityConvert.SLT(ahead), UnityConvert.SLT(Vector3.up), _ => { }, width: 3, height: 3,
                     depth: 0.4f, resolution: 0.15f);
